@@ -57,7 +57,7 @@ internal static class DepositArchive
                 error = "Le certificat de dépôt est illisible.";
                 return false;
             }
-            // Toutes les entrées hors LISEZMOI.txt et le certificat, dans l'ordre de leur nom.
+            // Toutes les entrées hors LISEZMOI.txt, le certificat et les dossiers, dans l'ordre de leur nom.
             foreach (var unit in zip.Entries
                          .Where(e => IsUnit(e.Name))
                          .OrderBy(e => e.Name, StringComparer.Ordinal))
@@ -81,10 +81,12 @@ internal static class DepositArchive
     }
 
     /// <summary>
-    /// <c>LISEZMOI.txt</c> n'entre pas dans l'engagement ; le certificat, non plus.
+    /// <c>LISEZMOI.txt</c> n'entre pas dans l'engagement ; le certificat, non plus, ni une
+    /// entrée de dossier, dont le nom est vide.
     /// </summary>
     private static bool IsUnit(string name) =>
-        !string.Equals(name, "LISEZMOI.txt", StringComparison.OrdinalIgnoreCase)
+        name.Length > 0
+        && !string.Equals(name, "LISEZMOI.txt", StringComparison.OrdinalIgnoreCase)
         && !string.Equals(name, CertificateEntry, StringComparison.OrdinalIgnoreCase);
 
     internal static void Verify(

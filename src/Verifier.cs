@@ -141,7 +141,7 @@ internal static class Verifier
 
             results.Add(new CheckResult(Verdict.Confirmed, subject,
                 $"Jeton authentique, scellant bien l'empreinte annoncée, daté du " +
-                $"{anchor.TsaTimestamp:u} ({authority})."));
+                $"{token.TokenInfo.Timestamp:u} ({authority})."));
         }
     }
 
@@ -232,9 +232,19 @@ internal static class Verifier
             return;
         }
 
-        var salt = string.IsNullOrWhiteSpace(document.Content.SaltBase64)
-            ? []
-            : Convert.FromBase64String(document.Content.SaltBase64);
+        byte[] salt;
+        try
+        {
+            salt = string.IsNullOrWhiteSpace(document.Content.SaltBase64)
+                ? []
+                : Convert.FromBase64String(document.Content.SaltBase64);
+        }
+        catch (FormatException ex)
+        {
+            results.Add(new CheckResult(Verdict.Inconclusive, "Empreinte du contenu",
+                $"Valeurs illisibles dans le dossier ({ex.Message})."));
+            return;
+        }
         var computed = Convert.ToHexString(SHA256.HashData([.. salt, .. File.ReadAllBytes(contentFilePath)]))
             .ToLowerInvariant();
 

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Text.Json.Nodes;
 using Xunit;
 
@@ -99,6 +100,11 @@ public sealed class VerifierTests : IDisposable
         Assert.Equal(Verdict.Refuted, VerdictOf(
             Check(Variant(d => d["anchors"]![0]!["attestedFingerprint"] = new string('a', 64))), Token));
         Assert.Equal(Verdict.Inconclusive, VerdictOf(Check(Variant(d => d["anchors"]![0]!["token"] = null)), Token));
+
+        // La date affichée est celle que le jeton scelle, non celle que le dossier annonce.
+        var dated = Line(Check(Variant(d => d["anchors"]![0]!["tsaTimestamp"] = "2001-01-01T00:00:00+00:00")), Token);
+        Assert.Equal(Verdict.Confirmed, dated.Verdict);
+        Assert.DoesNotContain("2001-01-01", dated.Detail);
     }
 
     [Fact]
@@ -158,6 +164,14 @@ public sealed class VerifierTests : IDisposable
         var results = Check(Sample("preuve-depot.json"), archive: Sample("depot.zip"));
         Assert.Equal(Verdict.Confirmed, VerdictOf(results, "Concordance du certificat de dépôt"));
         Assert.Equal(Verdict.Confirmed, VerdictOf(results, Deposit));
+
+        // Une entrée de dossier n'est pas une unité du dépôt.
+        var withFolder = Path.GetTempFileName();
+        _temporary.Add(withFolder);
+        File.Copy(Sample("depot.zip"), withFolder, overwrite: true);
+        using (var zip = ZipFile.Open(withFolder, ZipArchiveMode.Update))
+            zip.CreateEntry("annexes/");
+        Assert.Equal(Verdict.Confirmed, VerdictOf(Check(Sample("preuve-depot.json"), archive: withFolder), Deposit));
     }
 
     [Fact]
