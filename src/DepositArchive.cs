@@ -235,11 +235,11 @@ internal static class DepositArchive
             // The layout is a NUL-terminated label, one algorithm byte, then five length-prefixed
             // fields in this fixed order. AlgId is cut to its low 8 bits, so 257 encodes as 1. An
             // absent salt is still written as a zero length, that is, eight zero bytes.
-            var handle = SHA256.HashData(Concat(
+            var fingerprint = SHA256.HashData(Concat(
                 Label("onlyu/fingerprint/v1"),
                 [(byte)certificate.AlgId],
                 Field(ct), Field(nonce), Field(tag), Field(keySalt ?? []), Field(commit)));
-            var recomputed = Convert.ToHexString(handle).ToLowerInvariant();
+            var recomputed = Convert.ToHexString(fingerprint).ToLowerInvariant();
 
             // Both sides are lowercased, so an attested value in uppercase hex still matches.
             if (!string.Equals(recomputed, attested.ToLowerInvariant(), StringComparison.Ordinal))

@@ -104,12 +104,12 @@ internal static class Verifier
                 continue;
             }
 
-            var scelled = token.TokenInfo.GetMessageHash().ToArray();
-            if (!CryptographicOperations.FixedTimeEquals(scelled, expectedMessageHash))
+            var sealedHash = token.TokenInfo.GetMessageHash().ToArray();
+            if (!CryptographicOperations.FixedTimeEquals(sealedHash, expectedMessageHash))
             {
                 results.Add(new CheckResult(Verdict.Refuted, subject,
                     $"Le jeton est valide mais il scelle une AUTRE empreinte que celle du dossier. " +
-                    $"Scellée : {Convert.ToHexString(scelled).ToLowerInvariant()} — " +
+                    $"Scellée : {Convert.ToHexString(sealedHash).ToLowerInvariant()} — " +
                     $"annoncée : {anchor.AttestedFingerprint.ToLowerInvariant()}."));
                 continue;
             }
