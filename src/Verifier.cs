@@ -179,7 +179,7 @@ internal static class Verifier
             // l'empreinte depuis le champ payload reviendrait à demander au service de revalider
             // sa propre chaîne. C'est le chemin qui est vérifié : cette empreinte, remontée avec
             // ces empreintes sœurs à cette position, donne l'arbre signé.
-            Span<byte> computed;
+            byte[] computed;
             try
             {
                 var leaf = Merkle.JournalLeafHash(record.Hash);
