@@ -91,7 +91,7 @@ internal static class Verifier
             {
                 if (!anchor.IsQualifiedThirdParty)
                     // Ni jeton ni signature de l'autorité, par conception : aucun contrôle n'est mené.
-                    // Le dire en 𝗔𝘃𝗲𝗿𝘁𝗶𝘀𝘀𝗲𝗺𝗲𝗻𝘁 et non en 𝗥𝗲́𝗳𝘂𝘁𝗮𝘁𝗶𝗼𝗻 : un service qui sait très bien
+                    // Le dire en Inconclusive et non en Refuted : un service qui sait très bien
                     // que son ancrage ne vaut pas preuve ne doit pas s'entendre accuser de fausseté.
                     results.Add(new CheckResult(Verdict.Inconclusive, subject,
                         $"Le jeton joint n'est pas au format RFC 3161 et provient de « {anchor.Provider} », " +
